@@ -203,7 +203,7 @@ public static class EditionRenderer
             if (info is { MimeType: "image/jpeg" or "image/png" or "image/webp" } &&
                 node.Url is { } url)
             {
-                var resource = new Resource(url, info.Sha256, info.Bytes, info.MimeType);
+                var resource = new Resource(url, info.Sha256, info.Bytes, info.MimeType, null, null);
                 if (ValidImage(resource)) return Image(resource, node.Alt);
             }
             return Link(node.Url, Wire.Escape(node.Alt));

@@ -37,9 +37,9 @@ internal static class Sqlite
     private const string Dll = "winsqlite3.dll";
     static Sqlite()
     {
-        // On macOS requests for the Windows library name are redirected to the system libsqlite3;
-        // other names fall back to default resolution.
-        if (OperatingSystem.IsMacOS()) NativeLibrary.SetDllImportResolver(typeof(Sqlite).Assembly, (name, _, _) => name == Dll ? NativeLibrary.Load("/usr/lib/libsqlite3.dylib") : nint.Zero);
+        // On macOS and Linux requests for the Windows library name are redirected to the system
+        // libsqlite3; other names fall back to default resolution.
+        if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux()) NativeLibrary.SetDllImportResolver(typeof(Sqlite).Assembly, (name, _, _) => name == Dll ? NativeLibrary.Load(OperatingSystem.IsMacOS() ? "/usr/lib/libsqlite3.dylib" : "libsqlite3.so.0") : nint.Zero);
     }
     [DllImport(Dll, EntryPoint = "sqlite3_open_v2", CallingConvention = CallingConvention.Cdecl)] internal static extern int Open([MarshalAs(UnmanagedType.LPUTF8Str)] string path, out nint db, int flags, nint vfs);
     [DllImport(Dll, EntryPoint = "sqlite3_close", CallingConvention = CallingConvention.Cdecl)] internal static extern int Close(nint db);
