@@ -194,6 +194,45 @@ internal sealed partial class ReaderPane : Grid
         if (uri.Host != "reader.wy.local") OpenExternal(uri.AbsoluteUri);
     }
 
+    private async void Respond(object? sender, CoreWebView2WebResourceRequestedEventArgs e)
+    {
+        if (web?.CoreWebView2?.Environment is not { } environment) return;
+        // The deferral keeps the request open while an image is read or downloaded.
+        var deferral = e.GetDeferral();
+        try
+        {
+            byte[]? content = null;
+            string headers = "";
+            // Only the local host is served: the current route gets the page under Policy and
+            // /assets/ its images; everything else, the network included, gets 404.
+            if (Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out var uri) && uri.Scheme == "https" && uri.Host == "reader.wy.local")
+            {
+                if (uri.AbsolutePath == route && html is { } page)
+                    (content, headers) = (System.Text.Encoding.UTF8.GetBytes(page), "Content-Type: text/html; charset=utf-8\r\nContent-Security-Policy: " + Policy);
+                else if (uri.AbsolutePath.StartsWith("/assets/", StringComparison.Ordinal))
+                {
+                    var digest = uri.AbsolutePath["/assets/".Length..];
+                    // An online edition's images come from the publisher, checked by the client;
+                    // the library's own come from its file.
+                    if (images.TryGetValue(digest, out var image))
+                        (content, headers) = (await client.Download(image), "Content-Type: " + image.MimeType);
+                    else if (library.ReadAsset(digest) is { } asset)
+                        (content, headers) = (asset.Bytes, "Content-Type: " + asset.Mime);
+                }
+            }
+            e.Response = content is null
+                ? environment.CreateWebResourceResponse(null, 404, "Not Found", "")
+                : environment.CreateWebResourceResponse(new MemoryStream(content), 200, "OK", headers);
+        }
+        catch (Exception error) when (error is HttpRequestException or InvalidDataException or OperationCanceledException)
+        {
+            // A missing image leaves a gap in the page instead of failing it.
+            StartupLog.Write("Could not serve " + e.Request.Uri, error);
+            e.Response = environment.CreateWebResourceResponse(null, 404, "Not Found", "");
+        }
+        finally { deferral.Complete(); }
+    }
+
     private void CompleteDisplay(ulong id, bool success)
     {
         if (id != navigationId) return;
