@@ -78,7 +78,8 @@ internal sealed class MainWindow : Window
         }
 
         ScrollViewer.SetHorizontalScrollBarVisibility(entries, ScrollBarVisibility.Disabled);
-        search.TextChanged += (_, _) => { if (screen is not ("saved" or "recent" or "settings")) entries.ItemsSource = Shelf(); };
+        // ShowScreen leaves the box usable only on the shelf screens.
+        search.TextChanged += (_, _) => entries.ItemsSource = Shelf();
         entries.SelectionChanged += (_, _) => { if (entries.SelectedItem is Entry entry) Open(entry); };
         DockPanel.SetDock(search, Dock.Top);
         shelf.Children.Add(search);
