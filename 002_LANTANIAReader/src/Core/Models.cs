@@ -50,3 +50,5 @@ public sealed record Resource(
     int? Height);
 
 public sealed record Permission(bool Download, bool Edit);
+
+public sealed record PublishedArticle(Article Article, IReadOnlyDictionary<string, Resource> Images);

@@ -1,9 +1,5 @@
-using Microsoft.Win32.SafeHandles;
-using System;
-using System.IO;
-using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Text.Json;
+using Microsoft.Win32.SafeHandles;
 
 namespace LANTANIA.Reader.Core;
 
