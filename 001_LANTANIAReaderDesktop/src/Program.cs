@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Threading;
 
 namespace LANTANIA.Reader.Desktop;
 

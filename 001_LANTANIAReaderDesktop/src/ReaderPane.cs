@@ -14,7 +14,7 @@ namespace LANTANIA.Reader.Desktop;
 /// One reading surface: article HTML inside a CSP-restricted WebView2.
 /// A plain TextBox is the fallback when the WebView2 cannot show it.
 /// </summary>
-internal sealed partial class ReaderPane : Grid
+internal sealed class ReaderPane : Grid
 {
     private readonly Library library;
     private readonly ReaderClient client;
