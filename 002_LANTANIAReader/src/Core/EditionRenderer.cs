@@ -53,7 +53,7 @@ public static class EditionRenderer
         string attr = theme is "light" or "dark" ? theme : "";
         // Asset references in the stored body are rewritten to the local asset host that Image
         // also uses for its src.
-        string body = article.Body.Replace("ytf://asset/", "https://reader.wy.local/assets/", StringComparison.Ordinal);
+        string body = article.Body.Replace("ytf://asset/", Wire.ViewOrigin + "/assets/", StringComparison.Ordinal);
         string version = article.Details?.Version is { } value ? " · " + Wire.Escape(value) : "";
         return $$"""
             <!doctype html><html lang="{{Wire.Escape(entry.Locale)}}" data-theme="{{attr}}">
@@ -94,7 +94,7 @@ public static class EditionRenderer
         {
             // Images are keyed by digest, so the same picture used twice is fetched once.
             Images[image.Sha256] = image;
-            return $"<img src=\"https://reader.wy.local/assets/{image.Sha256}\" alt=\"{Wire.Escape(alt)}\">";
+            return $"<img src=\"{Wire.ViewOrigin}/assets/{image.Sha256}\" alt=\"{Wire.Escape(alt)}\">";
         }
         private string Figure(Diagram figure)
         {

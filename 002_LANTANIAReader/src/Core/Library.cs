@@ -58,14 +58,14 @@ public sealed class Library {
         if (split <= 0)
             return null;
         using var db = Open();
-        return db.Query("SELECT locale,id,section,title,summary,category,date,url,parent FROM entries WHERE locale=? AND id=?", new[] { key[..split], key[(split + 1)..] }, ReadEntry).SingleOrDefault();
+        return db.Query($"SELECT {EntryFields} FROM entries WHERE locale=? AND id=?", new[] { key[..split], key[(split + 1)..] }, ReadEntry).SingleOrDefault();
     }
 
     public IReadOnlyList<Entry> Chapters(Entry book) {
         using var db = Open();
         // A chapter resolves to its book, so passing either lists the same siblings.
         var parent = book.Parent.Length == 0 ? book.Id : book.Parent;
-        const string sql = "SELECT locale,id,section,title,summary,category,date,url,parent FROM entries WHERE locale=? AND parent=? ORDER BY rank";
+        const string sql = $"SELECT {EntryFields} FROM entries WHERE locale=? AND parent=? ORDER BY rank";
         var chapters = db.Query(sql, new[] { book.Locale, parent }, ReadEntry);
         // When the locale has no chapters, the "zh" chapters of the same parent are returned
         // instead.
