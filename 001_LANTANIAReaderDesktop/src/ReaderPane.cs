@@ -43,7 +43,7 @@ internal sealed class ReaderPane : Grid
     /// Pages load no scripts or remote content; images come only from the local virtual host served
     /// by Respond.
     /// </summary>
-    private const string Policy = "default-src 'none'; img-src https://reader.wy.local; style-src 'unsafe-inline'; base-uri 'none'; form-action 'none'; frame-ancestors 'none'";
+    private const string Policy = $"default-src 'none'; img-src {Wire.ViewOrigin}; style-src 'unsafe-inline'; base-uri 'none'; form-action 'none'; frame-ancestors 'none'";
 
     public ReaderPane(Library library, ReaderClient client, string style, string webData)
     {
@@ -101,7 +101,7 @@ internal sealed class ReaderPane : Grid
             web.ZoomFactor = zoom;
             web.Visibility = Visibility.Visible;
             fallback.Visibility = Visibility.Collapsed;
-            view.Navigate("https://reader.wy.local" + route);
+            view.Navigate(Wire.ViewOrigin + route);
             // After 12 seconds WaitAsync throws TimeoutException, which falls back to plain text
             // through the catch; a false result means the navigation failed.
             var finished = await completed.Task.WaitAsync(TimeSpan.FromSeconds(12));

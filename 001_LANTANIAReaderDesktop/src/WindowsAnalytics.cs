@@ -54,7 +54,7 @@ internal sealed class WindowsAnalytics
         // The relay is used only when it is HTTPS on the default port, on the origin host or one
         // of its subdomains, with this exact path and no query or fragment; anything else leaves
         // analytics unavailable.
-        return Wire.WebLink(typeof(WindowsAnalytics).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(attribute => attribute.Key == "WyWindowsAnalyticsRelay")?.Value, out var link) && link.Scheme == Uri.UriSchemeHttps && link.IsDefaultPort && (link.Host == Wire.Origin.Host || link.Host.EndsWith("." + Wire.Origin.Host, StringComparison.Ordinal)) && link.AbsolutePath == "/api/analytics/windows" && link.Query.Length == 0 && link.Fragment.Length == 0 ? link : null;
+        return Wire.WebLink(typeof(WindowsAnalytics).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(attribute => attribute.Key == "WyWindowsAnalyticsRelay")?.Value, out var link) && link.Scheme == Uri.UriSchemeHttps && link.IsDefaultPort && (link.Host == Wire.Origin.Host || link.Host.EndsWith("." + Wire.Origin.Host, StringComparison.Ordinal)) && link.AbsolutePath == WindowsAnalyticsProtocol.Path && link.Query.Length == 0 && link.Fragment.Length == 0 ? link : null;
     }
 
     public bool ChangeConsent(bool enabled)
@@ -139,7 +139,7 @@ internal sealed class WindowsAnalytics
             {
                 token.ThrowIfCancellationRequested();
                 var events = new List<WindowsAnalyticsEvent> { first };
-                while (events.Count < 10 && active.Queue.Reader.TryRead(out var next)) events.Add(next);
+                while (events.Count < WindowsAnalyticsProtocol.BatchLimit && active.Queue.Reader.TryRead(out var next)) events.Add(next);
                 var batch = new WindowsAnalyticsBatch(Guid.NewGuid(), id, [.. events]);
                 // A failed or timed-out post is dropped without retry, and the loop continues with
                 // the next queued event.
