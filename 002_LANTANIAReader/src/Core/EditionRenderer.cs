@@ -81,7 +81,7 @@ public static class EditionRenderer
         private readonly HashSet<string> used = [];
         public Dictionary<string, Resource> Images { get; } = [];
 
-        private static string Attr(string? value) => $" id=\"{Wire.Escape(value)}\"";
+        private static string IdAttribute(string? value) => $" id=\"{Wire.Escape(value)}\"";
         private static string Tag(string tag, string text, string attrs = "") => $"<{tag}{attrs}>{text}</{tag}>";
         /// <summary>
         /// Only web links or in-page fragments whose unescaped remainder is a valid anchor become
@@ -102,7 +102,7 @@ public static class EditionRenderer
             // Render from matching it twice.
             used.Add(figure.Id);
             return Tag("figure", Link(figure.ViewerUrl, Image(figure.Preview, figure.Alt)) +
-                Tag("figcaption", Wire.Escape(figure.Caption)), Attr(figure.Id));
+                Tag("figcaption", Wire.Escape(figure.Caption)), IdAttribute(figure.Id));
         }
 
         public string Content(Edition body)
@@ -113,7 +113,7 @@ public static class EditionRenderer
             if (body.RichText is { SchemaVersion: 1, Nodes: { Length: > 0 } nodes })
             {
                 string rich = string.Concat(nodes.Select(Render));
-                if (used.Count == figures.Length && sections.All(s => rich.Contains(Attr(s.Id), StringComparison.Ordinal)))
+                if (used.Count == figures.Length && sections.All(s => rich.Contains(IdAttribute(s.Id), StringComparison.Ordinal)))
                     return rich;
                 // Images and used figures gathered during the discarded rich pass must be cleared,
                 // or the block pass would ship assets the page never shows and skip nothing it
@@ -122,16 +122,16 @@ public static class EditionRenderer
             }
             // Sections and figures are looked up by block id; a block that is both would render as
             // the figure, because that lookup comes first.
-            var all = sections.ToDictionary(s => s.BlockId);
+            var sectionsByBlock = sections.ToDictionary(s => s.BlockId);
             var figsByBlock = figures.ToDictionary(f => f.BlockId);
             var output = new StringBuilder();
             foreach (Block b in body.Blocks)
             {
                 if (figsByBlock.TryGetValue(b.Id, out Diagram figure))
                     output.Append(Figure(figure));
-                else if (all.TryGetValue(b.Id, out Section section))
+                else if (sectionsByBlock.TryGetValue(b.Id, out Section section))
                 {
-                    output.Append(Tag("h" + section.Level, Wire.Escape(section.Title), Attr(section.Id)));
+                    output.Append(Tag("h" + section.Level, Wire.Escape(section.Title), IdAttribute(section.Id)));
                 }
                 else
                 {
@@ -164,7 +164,7 @@ public static class EditionRenderer
             // Only the first non-null child list is rendered, in the order Children, Items, Rows,
             // Cells.
             string kids = string.Concat((node.Children ?? node.Items ?? node.Rows ?? node.Cells ?? []).Select(Render));
-            string anchor = Wire.IsAnchor(node.Anchor) ? Attr(node.Anchor) : "";
+            string anchor = Wire.IsAnchor(node.Anchor) ? IdAttribute(node.Anchor) : "";
             // Heading levels are clamped to 2 through 6, and a missing level becomes h2, keeping
             // h1 for the page title.
             string heading = "h" + Math.Clamp(node.Level ?? 2, 2, 6);

@@ -30,26 +30,26 @@ public sealed class Library {
         // are used.
         var words = query.Split(default(char[]), StringSplitOptions.RemoveEmptyEntries).Take(8).ToArray();
         var values = new List<string> { locale };
-        var support = "locale=?";
+        var filter = "locale=?";
         // Without search words only top-level entries are listed; a search also matches chapters.
         if (words.Length == 0)
-            support += " AND parent=''";
+            filter += " AND parent=''";
         if (section is not null) {
-            support += " AND section=?";
+            filter += " AND section=?";
             values.Add(section);
         }
         if (category is not null) {
-            support += " AND category=?";
+            filter += " AND category=?";
             values.Add(category);
         }
         foreach (var word in words) {
             // Each word adds one condition, so every word must appear, case-insensitively,
             // somewhere in title, summary or search text.
-            support += " AND instr(lower(title || ' ' || summary || ' ' || search), lower(?))>0";
+            filter += " AND instr(lower(title || ' ' || summary || ' ' || search), lower(?))>0";
             // Words longer than 160 characters are cut to their first 160.
             values.Add(word.Length <= 160 ? word : word[..160]);
         }
-        return db.Query($"SELECT {EntryFields} FROM entries WHERE {support} ORDER BY date DESC, rank, title", values, ReadEntry);
+        return db.Query($"SELECT {EntryFields} FROM entries WHERE {filter} ORDER BY date DESC, rank, title", values, ReadEntry);
     }
 
     public Entry? Find(string key) {
